@@ -1,0 +1,9 @@
+namespace HiokiManager.Enum
+{
+    public enum SampleRate3544
+    {
+        Fast,
+        Medium,
+        Slow
+    }
+}
