@@ -2,14 +2,12 @@ using HiokiManager.Exceptions;
 using HiokiManager.Services;
 using IDEA.Extensions;
 using IDEA.Hardware.Devices;
-using IDEA.Hardware.Extensions;
 using IDEA.TestExecutive.Core.Helpers;
 using IDEA.TestExecutive.Core.Interfaces;
 using IDEA.TestExecutive.Core.Models;
 using IDEA.TestExecutive.Core.Models.Tests;
 using IDEA.TestExecutive.Core.Services;
 using IDEA.TestExecutive.DB.Models;
-using IDEA.Utilities;
 using Serilog;
 
 namespace HiokiManager.Tests;

@@ -3,7 +3,6 @@ using System.Text.RegularExpressions;
 using HiokiManager.Exceptions;
 using HiokiManager.Interfaces;
 using IDEA.CommonModels;
-using IDEA.Comm.IP5.Models;
 using IDEA.Comm.Uart;
 using IDEA.Hardware.Devices;
 using Serilog;

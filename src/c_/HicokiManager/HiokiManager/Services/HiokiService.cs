@@ -2,7 +2,6 @@ using HiokiManager.Descriptor;
 using HiokiManager.Devices;
 using HiokiManager.Interfaces;
 using IDEA.CommonModels;
-using IDEA.CommonModels.Extensions;
 using IDEA.Hardware.Devices;
 using IDEA.Hardware.Services;
 using Serilog;
