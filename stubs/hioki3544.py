@@ -2,9 +2,11 @@
 
 Usage: python3 stubs/hioki3544.py READING...   (a number in ohms, 'over' or 'open')
 Prints the serial port's path on its first line, then answers until killed.
+A range that is not a plain number gets no answer, as on the meter.
 """
 import os
 import pty
+import re
 import sys
 import tty
 
@@ -29,7 +31,7 @@ def main():
                 answer = rate
             elif command.startswith(":SAMPLE:RATE "):
                 rate = command.split()[1]
-            elif command.startswith(":MEAS:RES?") and readings:
+            elif re.fullmatch(r":MEAS:RES\?( [0-9.E+-]+)?", command) and readings:
                 answer = readings[turn % len(readings)]
                 turn += 1
             if answer is not None:

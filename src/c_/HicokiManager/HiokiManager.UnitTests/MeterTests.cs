@@ -69,6 +69,21 @@ public class MeterTests
     }
 
     [Fact]
+    public void Controller_ReleasesThePortWhenTheMeterDoesNotIdentify()
+    {
+        using var meter = new SimulatedMeter();
+        var hioki = new HiokiController();
+        hioki.SetConnectionProperties(meter.Port, 9600, ";");
+        Assert.Throws<TimeoutException>(hioki.Connect);
+
+        hioki.SetConnectionProperties(meter.Port, 9600, "\r");
+        hioki.Connect();
+
+        Assert.True(hioki.IsConnected);
+        hioki.Close();
+    }
+
+    [Fact]
     public void Descriptor_DefaultsTheDelimiterAndWritesItBack()
     {
         var settings = new HardwareSerializableDescriptor();

@@ -1,3 +1,4 @@
+using System.Globalization;
 using HiokiManager.Services;
 using HiokiManager.Tests;
 using IDEA.Hardware.Devices;
@@ -51,6 +52,23 @@ public class StepTests
         Assert.Equal([(1, 3, true), (2, 5, true), (1, 3, false), (2, 5, false)], owl.Switchings);
     }
 
+    [Fact]
+    public void Resistance_TalksToTheMeterInItsOwnNumberFormatUnderACommaCulture()
+    {
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+        try
+        {
+            var (result, _) = RunStep("HiokiMeasureResistance", ["0.15"], [.. ResistanceParameters("0.1", "0.2", "2"), Value("Scale", "0.3")]);
+
+            Assert.True(result.Passed, result.Message);
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = culture;
+        }
+    }
+
     [Theory]
     [InlineData("110", "90", "2", "100", "", "Min value '110' cannot be greater than max value '90'")]
     [InlineData("95", "105", "1", "100", "", "Cannot operate two channels within the same Owl. Address: 1")]
@@ -69,6 +87,7 @@ public class StepTests
     [Theory]
     [InlineData("0.05", "true")]
     [InlineData("open", "false")]
+    [InlineData("over", "false")]
     public void Continuity_PassesOnTheExpectedContinuity(string reading, string expected)
     {
         StepParameter[] parameters =

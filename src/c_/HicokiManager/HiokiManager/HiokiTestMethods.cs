@@ -131,7 +131,7 @@ public class HiokiTestMethods : TestMethodPackageBase
             var isShortCircuit = measurement > 0;
             return StepExecutionResult.CreateAutoResult(isShortCircuit == expectedResult, $"Continuity: {isShortCircuit}, expected: {expectedResult}");
         }
-        catch (HiokiMeasurementFaultException)
+        catch (Exception ex) when (ex is HiokiMeasurementFaultException or HiokiMeasureOverRangeException)
         {
             return StepExecutionResult.CreateAutoResult(!expectedResult, $"Continuity: {false}, expected: {expectedResult}");
         }

@@ -79,9 +79,18 @@ namespace HiokiManager.Devices
             }
 
             _uart.Open(true);
-            _uart.FlushBuffers();
-            var info = Identify();
-            Log.Information("Hioki Controller: {Info}", info);
+            try
+            {
+                _uart.FlushBuffers();
+                var info = Identify();
+                Log.Information("Hioki Controller: {Info}", info);
+            }
+            catch
+            {
+                _uart.Close();
+                throw;
+            }
+
             IsConnected = true;
         }
 
@@ -205,7 +214,7 @@ namespace HiokiManager.Devices
             }
 
             var extractedNumber = _scientificNotationRegex.Match(value).Value;
-            if (TypeDescriptor.GetConverter(typeof(double)).ConvertFromString(extractedNumber) is not double result)
+            if (TypeDescriptor.GetConverter(typeof(double)).ConvertFromInvariantString(extractedNumber) is not double result)
             {
                 throw new InvalidOperationException("Could not convert value '" + extractedNumber + "' to double");
             }
@@ -220,7 +229,7 @@ namespace HiokiManager.Devices
         /// <param name="expectedValue">Auto range = 0</param>
         public double MeasureResistance(int averages = 1, double expectedValue = 0)
         {
-            var expectedCmd = expectedValue > 0 ? $" {expectedValue}" : string.Empty;
+            var expectedCmd = expectedValue > 0 ? FormattableString.Invariant($" {expectedValue}") : string.Empty;
 
             double result = 0;
             int count = 0;
