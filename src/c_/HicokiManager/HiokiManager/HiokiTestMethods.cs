@@ -38,7 +38,7 @@ public class HiokiTestMethods : TestMethodPackageBase
             var channelParam1 = paramList.GetStepParameter("Channel 1", enforceRequired: true);
             var channelParam2 = paramList.GetStepParameter("Channel 2", enforceRequired: true);
             var minValue = paramList.GetStepParameterValue<double>("MinValue", enforceRequired: true);
-            var MAxvalue = paramList.GetStepParameterValue<double>("MaxValue", enforceRequired: true);
+            var maxValue = paramList.GetStepParameterValue<double>("MaxValue", enforceRequired: true);
             var pause = paramList.GetStepParameterValue<int>("Pause", enforceRequired: true);
             var resistanceScale = paramList.GetStepParameterValueOrDefault<double>("Scale", 0);
             var averages = paramList.GetStepParameterValueOrDefault<int>("Averages", 1);
@@ -48,9 +48,9 @@ public class HiokiTestMethods : TestMethodPackageBase
             var hiokiService = ServiceManager.GetRegisteredService<HiokiService>();
             var lockService = ServiceManager.GetRegisteredService<LockService>();
 
-            if (minValue > MAxvalue)
+            if (minValue > maxValue)
             {
-                throw new InvalidOperationException($"Min value '{minValue}' cannot be greater than max value '{MAxvalue}'");
+                throw new InvalidOperationException($"Min value '{minValue}' cannot be greater than max value '{maxValue}'");
             }
 
             CheckOwlsAddresses(channelParam1, channelParam2);
@@ -78,10 +78,10 @@ public class HiokiTestMethods : TestMethodPackageBase
             }
 
             return StepExecutionResult.CreateAutoResult(
-                measurement.IsInRange(minValue, MAxvalue),
+                measurement.IsInRange(minValue, maxValue),
                 $"Measured: {measurement.ToEngineering("Ohms")}, " +
                 $"Min: {minValue.ToEngineering("Ohms")}, " +
-                $"Max: {MAxvalue.ToEngineering("Ohms")}");
+                $"Max: {maxValue.ToEngineering("Ohms")}");
         }
         catch (Exception ex)
         {
