@@ -130,8 +130,7 @@ namespace HiokiManager.Devices
                 {
                     try
                     {
-                        var response = _uart.SendReceiveStringEx(command + _delimiter);
-                        return response;
+                        return _uart.SendReceiveStringEx(command + _delimiter);
                     }
                     catch (TimeoutException te)
                     {
@@ -176,15 +175,13 @@ namespace HiokiManager.Devices
         private Enum.SampleRate3544 GetSampleRate()
         {
             var response = SendReceive(Commands3544.SampleRate + "?");
-            var result = response.ToUpper() switch
+            return response.ToUpper() switch
             {
                 "FAST" => Enum.SampleRate3544.Fast,
                 "MED" or "MEDIUM" => Enum.SampleRate3544.Medium,
                 "SLOW" => Enum.SampleRate3544.Slow,
                 _ => throw new InvalidOperationException($"Sample rate received is not valid: {response}")
             };
-
-            return result;
         }
 
         private void SetSampleRate(Enum.SampleRate3544 sampleRate)
@@ -202,8 +199,7 @@ namespace HiokiManager.Devices
 
         public string Identify()
         {
-            var result = SendReceive(StandardCommands.DeviceID);
-            return result;
+            return SendReceive(StandardCommands.DeviceID);
         }
 
         private double GetMeasurementFromScientificNotation(string value)

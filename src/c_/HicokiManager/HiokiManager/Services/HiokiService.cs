@@ -18,7 +18,7 @@ public class HiokiService : DeviceService<IHioki, HiokiDescriptor>
 
     protected override IHioki OpenDevice(HiokiDescriptor devDesc)
     {
-        IHioki? device = new HiokiController();
+        IHioki device = new HiokiController();
 
         try
         {
